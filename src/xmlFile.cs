@@ -651,6 +651,7 @@ namespace UpdateXmlFiles {
 
             for (int i = 0; i < nodes.Count; i++) {
                 add = true;
+                firstNode = true;
 
                 if (!force) {
                     nodesChild = nodes[i].ChildNodes;
@@ -678,9 +679,6 @@ namespace UpdateXmlFiles {
                             while (response != "Y" && response != "N");
                             logger.log("answer: " + response, LogType.Info, LogOutput.File);
 
-                            // firstNode is reset only in the prompting path. With "--n", once one
-                            // node already has the child, every later node is skipped as well.
-                            firstNode = true;
                             if (response.Equals("N")) {
                                 add = false;
                             }
@@ -1498,12 +1496,11 @@ namespace UpdateXmlFiles {
                 }
                 else if (condition[i] == "-") {
                     reqExp = condition[i - 1] + " " + condition[i] + " " + condition[i + 1];
-                    // "- Bn" and "- En" trim characters from a string: "En" removes the last n
-                    // characters, so "abcdef - E2" gives "abcd". The "B" form takes a substring
-                    // whose start comes from the length of the "Bn" token and whose length is the
-                    // string length minus n.
+                    // "- Bn" and "- En" trim characters from a string: "Bn" removes the first n
+                    // characters and "En" the last n, so "abcdef - B2" gives "cdef" and
+                    // "abcdef - E2" gives "abcd".
                     if (condition[i + 1][0] == 'B') {
-                        tmpResult = condition[i - 1].Substring(condition[i + 1].Length - 2,
+                        tmpResult = condition[i - 1].Substring(Int32.Parse(condition[i + 1].Substring(1)),
                             condition[i - 1].Length - Int32.Parse(condition[i + 1].Substring(1)));
                     }
                     else if (condition[i + 1][0] == 'E') {
