@@ -76,21 +76,27 @@ static void digest(const char *data, long size, char hex[65])
     }
 }
 
+/* Reads the file and the digest of its content, in which a trailing signature and trailing white
+ * space are left out; *start is that signature's offset, or -1 when the file has none. */
+static char *readContent(const char *path, long *length, long *start, char hex[65])
+{
+    long size;
+    char *data = readFile(path, &size);
+    if (data != NULL) {
+        *start = findSignature(data, size);
+        *length = trimmed(data, *start >= 0 ? *start : size);
+        digest(data, *length, hex);
+    }
+    return data;
+}
+
 /* Returns 1 when the file ends with a signature matching its content, else 0. */
 int CheckFile(const char *path)
 {
-    long size;
+    long length, start;
     char hex[65];
-    char *data = readFile(path, &size);
-    if (data == NULL) {
-        return 0;
-    }
-    long start = findSignature(data, size);
-    int valid = 0;
-    if (start >= 0) {
-        digest(data, trimmed(data, start), hex);
-        valid = strncmp(data + start + strlen(MARK), hex, 64) == 0;
-    }
+    char *data = readContent(path, &length, &start, hex);
+    int valid = data != NULL && start >= 0 && strncmp(data + start + strlen(MARK), hex, 64) == 0;
     free(data);
     return valid;
 }
@@ -98,15 +104,12 @@ int CheckFile(const char *path)
 /* Writes src's content, its old signature dropped, to dst followed by a new signature. */
 int SignFile(const char *src, const char *dst)
 {
-    long size;
+    long length, start;
     char hex[65];
-    char *data = readFile(src, &size);
+    char *data = readContent(src, &length, &start, hex);
     if (data == NULL) {
         return 0;
     }
-    long start = findSignature(data, size);
-    long length = trimmed(data, start >= 0 ? start : size);
-    digest(data, length, hex);
     FILE *f = openFile(dst, "wb");
     int written = f != NULL && fwrite(data, 1, length, f) == (size_t)length
         && fprintf(f, "\n%s%s%s\n", MARK, hex, MARK_END) > 0;
