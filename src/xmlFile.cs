@@ -235,8 +235,8 @@ namespace UpdateXmlFiles {
         /// <summary>
         /// Builds the relative folder used under Temp and Archives. For a UNC path with an IPv4
         /// host, this is the host followed by the text after "Galmevia", with the file name
-        /// removed. For a local path it is only the name of the parent folder plus a backslash, so
-        /// local files in same-named folders share one folder.
+        /// removed. For a local path it is the full path of the parent folder, without the drive's
+        /// colon, plus a backslash, so local files in same-named folders do not share one folder.
         /// </summary>
         public string getLocalPath(string path)
         {
@@ -257,7 +257,7 @@ namespace UpdateXmlFiles {
             }
             else {
                 DirectoryInfo drive = Directory.GetParent(path);
-                String tmpPath = drive.Name + "\\";
+                String tmpPath = drive.FullName.Replace(":", "") + "\\";
                 return tmpPath;
             }
         }
@@ -1406,9 +1406,7 @@ namespace UpdateXmlFiles {
             double exponent = 0;
             foreach (Match math in Regex.Matches(exp, @"^\d+\.+\d*e[\+\-]\d+")) {
                 exponent = Double.Parse(math.Value, NumberStyles.Any, CultureInfo.InvariantCulture);
-                // double.ToString uses the current culture, so the result may contain a comma as
-                // the decimal mark. computeNumber later turns commas back into dots.
-                exp = exp.Replace(math.Value, exponent.ToString());
+                exp = exp.Replace(math.Value, exponent.ToString(CultureInfo.InvariantCulture));
             }
             return exp;
         }
@@ -1494,11 +1492,11 @@ namespace UpdateXmlFiles {
                     exp = exp.Replace(reqExp, tmpResult);
                     i -= 2; /* to avoid residual string */
                 }
-                else if (condition[i] == "-") {
+                else if (condition[i] == "-" && (condition[i + 1][0] == 'B' || condition[i + 1][0] == 'E')) {
                     reqExp = condition[i - 1] + " " + condition[i] + " " + condition[i + 1];
                     // "- Bn" and "- En" trim characters from a string: "Bn" removes the first n
                     // characters and "En" the last n, so "abcdef - B2" gives "cdef" and
-                    // "abcdef - E2" gives "abcd".
+                    // "abcdef - E2" gives "abcd". Any other "x - y" is left as written.
                     if (condition[i + 1][0] == 'B') {
                         tmpResult = condition[i - 1].Substring(Int32.Parse(condition[i + 1].Substring(1)),
                             condition[i - 1].Length - Int32.Parse(condition[i + 1].Substring(1)));
@@ -1507,9 +1505,6 @@ namespace UpdateXmlFiles {
                         tmpResult = condition[i - 1].Substring(0,
                             condition[i - 1].Length - Int32.Parse(condition[i + 1].Substring(1)));
                     }
-                    // If the right-hand token starts with neither "B" nor "E", tmpResult still
-                    // holds the previous result (empty at first), and the whole "x - y" run is
-                    // replaced with it.
                     exp = exp.Replace(reqExp, tmpResult);
                     i -= 2; /* to avoid residual string */
                 }

@@ -23,8 +23,8 @@ namespace UpdateXmlFiles.Tests {
             Console.SetIn(stdin);
             Console.SetOut(stdout);
             Directory.Delete(dir, true);
-            if (Directory.Exists("/Galmevia/Archives/" + Path.GetFileName(dir))) {
-                Directory.Delete("/Galmevia/Archives/" + Path.GetFileName(dir), true);
+            if (Directory.Exists("/Galmevia/Archives" + dir)) {
+                Directory.Delete("/Galmevia/Archives" + dir, true);
             }
         }
 
@@ -67,7 +67,7 @@ namespace UpdateXmlFiles.Tests {
             Assert.Equal(0, run("OPEN " + path, "UPDATE VALUE /r/a -> 2", "SAVE"));
             Assert.Contains("<a>2</a>", File.ReadAllText(path));
             Assert.Contains("<!-- signature: ", File.ReadAllText(path));
-            Assert.NotEmpty(Directory.GetFiles("/Galmevia/Archives/" + Path.GetFileName(dir), "a.xml_*"));
+            Assert.NotEmpty(Directory.GetFiles("/Galmevia/Archives" + dir, "a.xml_*"));
             Assert.False(Directory.Exists("/Galmevia/Temp"));
 
             string signedText = File.ReadAllText(path);
@@ -76,6 +76,16 @@ namespace UpdateXmlFiles.Tests {
             Assert.Equal(signedText, File.ReadAllText(path));
             Assert.False(Directory.Exists("/Galmevia/Temp"));
             Assert.Equal(0, run("OPEN " + path));
+
+            // Same-named files in same-named folders elsewhere each keep their own temporary copy.
+            Directory.CreateDirectory(Path.Combine(dir, "x", "conf"));
+            Directory.CreateDirectory(Path.Combine(dir, "y", "conf"));
+            string first = write("x/conf/c.xml", "<r><a>0</a></r>");
+            string second = write("y/conf/c.xml", "<r><a>0</a></r>");
+            Assert.Equal(0, run("OPEN " + first + " --dc --ds", "UPDATE VALUE /r/a -> 1", "SAVE",
+                "OPEN " + second + " --dc --ds", "UPDATE VALUE /r/a -> 2", "SAVE"));
+            Assert.Contains("<a>1</a>", File.ReadAllText(first));
+            Assert.Contains("<a>2</a>", File.ReadAllText(second));
 
             Assert.Equal(1, Program.Main(new string[0]));
             Assert.Equal(1, Program.Main(new[] { Path.Combine(dir, "none.txt") }));
@@ -246,8 +256,9 @@ namespace UpdateXmlFiles.Tests {
                 "READ g -> (abc CONTAINS d) || (1 == 2)",
                 "READ h -> (x != y) && (abc CONTAINS b)",
                 "READ i -> x == y",
-                "LOG [$a $b $c $d $e $f $g $h $i]");
-            Assert.Contains("[7 abcdef abcd cdef kl true false true false]", output);
+                "READ j -> Paris - Nord",
+                "LOG [$a $b $c $d $e $f $g $h $i $j]");
+            Assert.Contains("[7 abcdef abcd cdef kl true false true false Paris - Nord]", output);
         }
 
         [Fact]
