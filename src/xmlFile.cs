@@ -256,8 +256,8 @@ namespace UpdateXmlFiles {
                 return tmpPath.Replace(Path.GetFileName(path), "");
             }
             else {
-                DirectoryInfo drive = Directory.GetParent(path);
-                String tmpPath = drive.FullName.Replace(":", "") + "\\";
+                DirectoryInfo parentDirectory = Directory.GetParent(path);
+                String tmpPath = parentDirectory.FullName.Replace(":", "") + "\\";
                 return tmpPath;
             }
         }
@@ -510,10 +510,10 @@ namespace UpdateXmlFiles {
             string tmpResult;
             // The step may be written either as "i = i + 1" or as a bare expression. Both are
             // evaluated and stored in the loop variable.
-            string[] tmpExceptionSplit = tmpForConditionArgs[2].Split(new[] { "=" }, StringSplitOptions.RemoveEmptyEntries);
+            string[] tmpStepSplit = tmpForConditionArgs[2].Split(new[] { "=" }, StringSplitOptions.RemoveEmptyEntries);
 
-            if (tmpExceptionSplit.Length == 2) {
-                tmpResult = evaluate(tmpExceptionSplit[1].Trim());
+            if (tmpStepSplit.Length == 2) {
+                tmpResult = evaluate(tmpStepSplit[1].Trim());
             }
             else {
                 tmpResult = evaluate(tmpForConditionArgs[2].Trim());
@@ -1404,9 +1404,9 @@ namespace UpdateXmlFiles {
         private string exponentEvaluation(string exp)
         {
             double exponent = 0;
-            foreach (Match math in Regex.Matches(exp, @"^\d+\.+\d*e[\+\-]\d+")) {
-                exponent = Double.Parse(math.Value, NumberStyles.Any, CultureInfo.InvariantCulture);
-                exp = exp.Replace(math.Value, exponent.ToString(CultureInfo.InvariantCulture));
+            foreach (Match match in Regex.Matches(exp, @"^\d+\.+\d*e[\+\-]\d+")) {
+                exponent = Double.Parse(match.Value, NumberStyles.Any, CultureInfo.InvariantCulture);
+                exp = exp.Replace(match.Value, exponent.ToString(CultureInfo.InvariantCulture));
             }
             return exp;
         }
