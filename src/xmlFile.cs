@@ -1423,8 +1423,7 @@ namespace UpdateXmlFiles {
             DataTable datatable = new DataTable();
             exp = exp.Replace("==", "=").Replace("!=", "<>");
             try {
-                object result1 = datatable.Compute(exp, "");
-                result = result1.ToString();
+                result = datatable.Compute(exp, "").ToString();
             }
             catch {
                 logger.log("Error", LogType.ResultError, LogOutput.All);
@@ -1535,8 +1534,7 @@ namespace UpdateXmlFiles {
         /// </summary>
         private int occurence(string value, string search)
         {
-            int x = 0;
-            x = value.IndexOf(search, x);
+            int x = value.IndexOf(search);
             if (x == -1) {
                 return 0;
             }
